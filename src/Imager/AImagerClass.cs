@@ -7,12 +7,9 @@ using System.Xml.Serialization;
 using System.IO;
 
 
-using DsiDevice;
 using Valvinex.Imager;
 using Dsi;
 using Valvinex.Imaging;
-using ScopeConnect;
-using Win32;
 
 namespace Valvinex.Imager
 {
@@ -110,6 +107,11 @@ namespace Valvinex.Imager
 			/// Indicates there is no imager
 			/// </summary>
 			NoImager=0,
+
+			/// <summary>
+			/// The same state as NoImager: the imager is not open
+			/// </summary>
+			Closed=NoImager,
 
 			/// <summary>
 			/// Indicates imager is idle and capable of

@@ -622,6 +622,108 @@ public partial class CMos : AImager
           return (retCode);
       }
 
+      protected unsafe bool CallGetApiDate(ref string date, uint bufLeng)
+      {
+          bool retCode = true;
+          sbyte* buffer = stackalloc sbyte[(int)bufLeng + 1];
+          uint copied = 0;
+          try
+          {
+              // The driver copies at most bufLeng characters and reports how many.
+              if (GetApiDate(buffer, bufLeng, &copied))
+                  date = new string(buffer, 0, (int)System.Math.Min(copied, bufLeng));
+              else retCode = false;
+          }
+          catch (Exception)
+          {
+              retCode = false;
+          }
+          return (retCode);
+      }
+
+      protected unsafe bool CallGetApiDescription(ref string description, uint bufLeng)
+      {
+          bool retCode = true;
+          sbyte* buffer = stackalloc sbyte[(int)bufLeng + 1];
+          uint copied = 0;
+          try
+          {
+              if (GetApiDescription(buffer, bufLeng, &copied))
+                  description = new string(buffer, 0, (int)System.Math.Min(copied, bufLeng));
+              else retCode = false;
+          }
+          catch (Exception)
+          {
+              retCode = false;
+          }
+          return (retCode);
+      }
+
+      protected unsafe bool CallGetImagerControl(ref bool success, uint control, out int val, out bool auto)
+      {
+          bool retCode = true;
+          int v = 0;
+          sbyte a = 0;
+          try
+          {
+              if (GetImagerControl(control, &v, &a))
+                  success = true;
+              else success = false;
+          }
+          catch (Exception)
+          {
+              retCode = false;
+          }
+          val = v;
+          auto = a != 0;
+          return (retCode);
+      }
+
+      protected unsafe bool CallGetImagerControlRange(ref bool success, uint control, out int min, out int max)
+      {
+          bool retCode = true;
+          int lo = 0;
+          int hi = 0;
+          try
+          {
+              if (GetImagerControlRange(control, &lo, &hi))
+                  success = true;
+              else success = false;
+          }
+          catch (Exception)
+          {
+              retCode = false;
+          }
+          min = lo;
+          max = hi;
+          return (retCode);
+      }
+
+      /// <summary>
+      /// Grabs a frame; true only when the call worked and the driver returned a frame, whose
+      /// address the driver keeps until the next grab.
+      /// </summary>
+      protected unsafe bool CallGetImage(out void* buffer, out uint width, out uint height, out uint bpp)
+      {
+          bool retCode = true;
+          ulong b = 0;
+          uint w = 0, h = 0, p = 0;
+          try
+          {
+              if (GetImage(&b, &w, &h, &p) == 0)
+                  retCode = false;
+          }
+          catch (Exception)
+          {
+              retCode = false;
+          }
+          buffer = (void*)b;
+          width = w;
+          height = h;
+          bpp = p;
+          return (retCode);
+      }
+
 
         public override bool IsColor
         {

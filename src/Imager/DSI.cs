@@ -5,9 +5,7 @@ using System.Windows;
 using System.Windows.Forms;
 using System.Threading;
 
-using Util;
 using Dsi;
-using Win32;
 using Valvinex.Imaging;
 
 namespace Valvinex.Imager
@@ -846,7 +844,7 @@ namespace Valvinex.Imager
         {
             get
             {
-                if (name == "" && dsi != null && dsi.DeviceReady)
+                if (string.IsNullOrEmpty(name) && dsi != null && dsi.DeviceReady)
 
                 {
                     name = getString(namOffset, namLength);

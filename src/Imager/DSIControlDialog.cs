@@ -130,7 +130,7 @@ namespace Valvinex.Imager
 				lineDelayNumericUpDown.Value = (decimal)dsiImager.ReadoutDelay;
 				colorShiftTrackBar.Value = (int)dsiImager.ClrHue;
 				satTrackBar.Value = (int)dsiImager.ClrSat;
-				ADCntrlTextBox.Text = dsiImager.dsi.GetAdRegister(Valvinex.Dsi.DsiAdRegister.DsiAdConfiguration).ToString("X");
+				ADCntrlTextBox.Text = dsiImager.dsi.GetAdRegister(Dsi.DsiAdRegister.DsiAdConfiguration).ToString("X");
 				// Must lie in 0.5..10, or the control throws.
 				darkDeltaNumericUpDown.Value = (decimal)dsiImager.DarkTempDelta;
 				// A CCD name containing "429" forces High Gain on and locks the box. Setting
@@ -749,7 +749,7 @@ namespace Valvinex.Imager
 			{
 				// The text is read as hex with no prefix, such as "1F". Any parse or device
 				// failure shows a message box instead of propagating.
-				dsiImager.dsi.SetAdRegister(Valvinex.Dsi.DsiAdRegister.DsiAdConfiguration,uint.Parse(ADCntrlTextBox.Text,System.Globalization.NumberStyles.HexNumber));			
+				dsiImager.dsi.SetAdRegister(Dsi.DsiAdRegister.DsiAdConfiguration,uint.Parse(ADCntrlTextBox.Text,System.Globalization.NumberStyles.HexNumber));			
 			}
 			catch(Exception)
 			{

@@ -54,7 +54,7 @@ namespace Valvinex.Imaging
             get { return theScope; }
             set { theScope = value; }
         }
-		private UserSettings userSettings;
+		private UserSettings userSettings = new UserSettings();
 		private bool calibrated;
 		public bool Calibrated
 		{
@@ -247,6 +247,11 @@ namespace Valvinex.Imaging
             secPerPix = 2 * Math.Atan((double)(pixSize /2) / fl) * (180 / Math.PI) * 3600 / calShiftStart;
 
             refX = refY = shftX = shftY = 0;
+            if (roi != null)
+            {
+                MaxCorTime = (int)((Math.Min(roi.XSize, roi.YSize) / 2) * secPerPix*1000*corrGain);
+                if (MaxCorTime > 9000) MaxCorTime = 9000;
+            }
             // A calibrated guider skips the backlash and axis steps and goes straight to guiding.
             if (!calibrated)
             {
@@ -335,7 +340,7 @@ namespace Valvinex.Imaging
                         blY = centroid.YCentroid;
                         double blMilSec = calShiftStart *  secPerPix * 1000;
                         // Pulses are capped at MaxCorTime, which is worked out from the ROI size
-                        // in the guide state.
+                        // in InitProcess and the guide state.
                         if (blMilSec > MaxCorTime) { blMilSec = MaxCorTime; }
                         theScope.Guide(Autostar.Direction.north, (int)blMilSec, Autostar.Direction.east, (int)blMilSec);
                         BLT = DateTime.Now;
@@ -621,7 +626,7 @@ namespace Valvinex.Imaging
                             moveY = MaxCorTime;
                         }
 
-                        theScope.Guide(dirY, moveX, dirX, moveY);
+                        theScope.Guide(dirY, moveY, dirX, moveX);
                         // Skips one frame after each correction so the next error is measured
                         // after the move.
                         sentCorrection = 1;
@@ -632,7 +637,7 @@ namespace Valvinex.Imaging
         
         /// <summary>
         /// Gives the direction of (difX, difY) in radians from 0 to 2π, going counter-clockwise
-        /// from +X. For example, (-1, 1) gives 3π/4. A difX of zero gives π/2.
+        /// from +X. For example, (-1, 1) gives 3π/4, (-1, 0) gives π and (0, -1) gives 3π/2.
         /// </summary>
         private double DifXYtoAngle(double difX, double difY)
         {
@@ -654,11 +659,11 @@ namespace Valvinex.Imaging
             {
                 angle = Math.PI - angle; // this results in a flip in the guide step analysis  
             }
-            else if ((difX < 0) && (difY < 0)) // 3rd quad
+            else if ((difX < 0) && (difY <= 0)) // 3rd quad
             {
                 angle = Math.PI + angle;
             }
-            else if ((difX > 0) && (difY < 0))
+            else if ((difX >= 0) && (difY < 0))
             {
                 angle = 2 * Math.PI - angle;
             }

@@ -106,7 +106,7 @@ namespace Valvinex.Imaging
                 return;
             }
             lastCheckSum = test;
-            int maxVal = image.MaxIntensity;
+            int maxVal = (int)image.MaxIntensity;
             lastImage = image;
             lastROI = roi;
             // Pixels are read as doubles at x + y*Pitch, so Pitch counts elements, not bytes.

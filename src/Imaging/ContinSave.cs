@@ -67,13 +67,13 @@ namespace Valvinex.Imaging
 	      }
 	      else
 	      {
-             strDir=userSettings.ImageDir+"\\"+rootName.Substring(0,rootName.LastIndexOf('\\'));
+             strDir=userSettings.ImageDir+Path.DirectorySeparatorChar+rootName.Substring(0,rootName.LastIndexOf('\\'));
 		       modName=rootName.Substring(rootName.LastIndexOf('\\')+1);
 	      }
 	      // The target folder is created when it does not exist, before any file lookup.
 	      if (!Directory.Exists(strDir))
 	            Directory.CreateDirectory(strDir);
-	      strDir=strDir+"\\";
+	      strDir=strDir+Path.DirectorySeparatorChar;
 	   				// modify name to include constant file number
 	      modNoNum=modName;
 	      modNum="";

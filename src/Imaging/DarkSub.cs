@@ -119,11 +119,11 @@ namespace Valvinex.Imaging
 			 if (fileFound!="none")
 			 {
                  if(dFrame==null)
-                    dFrame=new ValvinexImage(userSettings.DarkDir+"\\"+fileFound);
+                    dFrame=new ValvinexImage(userSettings.DarkDir+Path.DirectorySeparatorChar+fileFound);
                  else if (DarkFrame!=null && fileFound==DarkFrameName)
                     return;
                          // ref did not update, so read image
-					dFrame.Open(userSettings.DarkDir+"\\"+fileFound);
+					dFrame.Open(userSettings.DarkDir+Path.DirectorySeparatorChar+fileFound);
                   // A dark whose size differs from the frame is not used.
                   if (dFrame.Width==lastImage.Width &&
                       dFrame.Height==lastImage.Height)

@@ -52,6 +52,35 @@ namespace Valvinex.Imaging
 			return(0);
 		}
 
+		/// <summary>
+		/// The focus value is the mean squared difference between neighbouring pixels across and
+		/// down, over the image or the ROI, so sharper frames give larger values
+		/// </summary>
+		public unsafe void ProcessImage(ref ValvinexImage image, ROI roi) {
+			lastImage = image;
+			ROI area = roi;
+			if (roi == null)
+				area = new ROI(0, 0, image.Width, image.Height, image.Width, image.Height);
+			double* d = (double*)image.ImageData.ToPointer();
+			double sum = 0.0;
+			int cnt = 0;
+			for (int y=Math.Max(area.YMin, 0); y < Math.Min(area.YMax, image.Height) - 1; y++) {
+				for (int x=Math.Max(area.XMin, 0); x < Math.Min(area.XMax, image.Width) - 1; x++) {
+					double v = d[x + y*image.Pitch];
+					double dx = d[x + 1 + y*image.Pitch] - v;
+					double dy = d[x + (y+1)*image.Pitch] - v;
+					sum += dx*dx + dy*dy;
+					cnt++;
+				}
+			}
+			dT[dTi] = (cnt > 0)? sum / cnt: 0.0;
+			dTi++;
+			if (dTi == rAvgCnt) {
+				dTi = 0;
+				rdDone = true;
+			}
+		}
+
 		public double AvgFocusValue {
 			get {
 				double focVal = 0.0;

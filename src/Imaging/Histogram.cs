@@ -20,7 +20,7 @@ namespace Valvinex.Imaging
 		private int minMonoTableValue;
 		private ROI lastRoi;
 		/// <summary>
-		/// Once computed, the mean and deviation are cached, and later reads never recompute them.
+		/// Once computed, the mean and deviation are cached until the next image is processed.
 		/// </summary>
 		private bool stdDevDone = false;
 		private double stdDev;
@@ -55,6 +55,37 @@ namespace Valvinex.Imaging
 
 		public int InitProcess() {
 			return(0);
+		}
+
+		/// <summary>
+		/// Fills the 256 slot table over the image or the ROI, each slot 1/256 of MaxIntensity,
+		/// with the brightest and darkest pixel values in the image's own units
+		/// </summary>
+		public unsafe void ProcessImage(ref ValvinexImage image, ROI roi) {
+			lastImage = image;
+			lastRoi = roi;
+			monoTable = new int[256];
+			maxMonoTableValue = 0;
+			minMonoTableValue = int.MaxValue;
+			stdDevDone = false;
+			ROI area = roi;
+			if (roi == null)
+				area = new ROI(0, 0, image.Width, image.Height, image.Width, image.Height);
+			double* d = (double*)image.ImageData.ToPointer();
+			for (int y=area.YMin; y < area.YMax; y++) {
+				for (int x=area.XMin; x < area.XMax; x++) {
+					if ((roi != null) && !roi.IsWithin(x, y)) {continue;}
+					double v = d[x + y*image.Pitch];
+					int slot = (int)(v * 256 / (image.MaxIntensity + 1));
+					monoTable[Math.Max(0, Math.Min(255, slot))]++;
+					if (v > maxMonoTableValue) {maxMonoTableValue = (int)v;}
+					if (v < minMonoTableValue) {minMonoTableValue = (int)v;}
+				}
+			}
+			maxSlotValue = 0;
+			for (int i=0; i < monoTable.Length; i++) {
+				if (monoTable[i] > maxSlotValue) {maxSlotValue = monoTable[i];}
+			}
 		}
 
 		/// <summary>

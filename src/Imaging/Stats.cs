@@ -4,7 +4,7 @@ using Valvinex.Imager;
 namespace Valvinex.Imaging
 {
 	/// <summary>
-	/// Computes max, min, mean and sample standard deviation of 16-bit pixels over a whole image or
+	/// Computes max, min, mean and sample standard deviation of the pixels over a whole image or
 	/// an ROI; results stay readable through the properties until the next call.
 	/// </summary>
 	public class Stats: IImageProcessable
@@ -42,14 +42,14 @@ namespace Valvinex.Imaging
 			return 0;
 		}
         /// <summary>
-        /// A null image leaves every previous result unchanged. The pixel buffer is read as ushort,
-        /// so ImageData must hold at least Pitch * Height 16-bit values.
+        /// A null image leaves every previous result unchanged. The pixel buffer is read as double,
+        /// Pitch * Height values, each taken as a whole 16-bit count.
         /// </summary>
         public unsafe void ProcessImage(ref ValvinexImage image, ROI roi)
         {
             if (image != null)
             {
-                ushort* buf = (ushort*)(image.ImageData.ToPointer());
+                double* buf = (double*)(image.ImageData.ToPointer());
                 double avgV = 0;
                 lastImage = image;
                 lastROI = roi;
@@ -67,7 +67,7 @@ namespace Valvinex.Imaging
                 uint val;
                 for (int yC = myROI.YMin; yC < myROI.YMax; yC++)
                 {
-                    // Pitch is counted in pixels, not bytes, because the index goes into a ushort
+                    // Pitch is counted in pixels, not bytes, because the index goes into a double
                     // buffer.
                     int yCP = yC * image.Pitch;
                     for (int xC = myROI.XMin; xC < myROI.XMax; xC++)
@@ -77,11 +77,11 @@ namespace Valvinex.Imaging
                             if (image.ByteSwap)
                             {
                                 // Swaps the two bytes of the pixel, e.g. 0x1234 reads as 0x3412.
-                                val = (uint)(((buf[xC + yCP] & 0xFF) << 8) | ((buf[xC + yCP] & 0xFF00) >> 8));
+                                val = (uint)((((uint)buf[xC + yCP] & 0xFF) << 8) | (((uint)buf[xC + yCP] & 0xFF00) >> 8));
                             }
                             else
                             {
-                                val = buf[xC + yCP];
+                                val = (uint)buf[xC + yCP];
                             }
                             if (val > maxValue)
                                 maxValue = (int)val;
@@ -106,11 +106,11 @@ namespace Valvinex.Imaging
                         {
                             if (image.ByteSwap)
                             {
-                                val = (uint)(((buf[xC + yCP] & 0xFF) << 8) | ((buf[xC + yCP] & 0xFF00) >> 8));
+                                val = (uint)((((uint)buf[xC + yCP] & 0xFF) << 8) | (((uint)buf[xC + yCP] & 0xFF00) >> 8));
                             }
                             else
                             {
-                                val = buf[xC + yCP];
+                                val = (uint)buf[xC + yCP];
                             }
                             stdDevV += Math.Pow(val - avgV, 2);
                         }

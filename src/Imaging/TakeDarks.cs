@@ -291,9 +291,9 @@ namespace Valvinex.Imaging
 			// A temperature of -99 is treated as a missing reading, so no temperature goes in the
 			// file name.
 			if (Imager.CCDTemp == -99)
-				return string.Format("{0}\\{1}Dark{2}{3}",userSettings.DarkDir,ImagerName,currExp.ToString("0000.0_"),ValvinexImage.FileTypeExt(ValvinexImage.FileType.Fits3P));
+				return string.Format("{0}{4}{1}Dark{2}{3}",userSettings.DarkDir,ImagerName,currExp.ToString("0000.0_"),ValvinexImage.FileTypeExt(ValvinexImage.FileType.Fits3P),Path.DirectorySeparatorChar);
 			else
-				return string.Format("{0}\\{1}Dark{2}{3}{4}",userSettings.DarkDir,ImagerName,currExp.ToString("0000.0_"),Imager.CCDTemp.ToString("+00.0_"),ValvinexImage.FileTypeExt(ValvinexImage.FileType.Fits3P));
+				return string.Format("{0}{5}{1}Dark{2}{3}{4}",userSettings.DarkDir,ImagerName,currExp.ToString("0000.0_"),Imager.CCDTemp.ToString("+00.0_"),ValvinexImage.FileTypeExt(ValvinexImage.FileType.Fits3P),Path.DirectorySeparatorChar);
 		}
 		private void sendStatus(string stat)
 		{
