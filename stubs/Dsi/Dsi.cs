@@ -53,7 +53,6 @@ namespace Dsi
         private IntPtr frame = IntPtr.Zero;
         private int frameBytes;
         private volatile bool abortRequested;
-        private int frameCount;
 
         public event DsiDeviceNotifyBool NotifyAbortable;
         public event DsiDeviceNotifyBool NotifyExposing;
@@ -210,7 +209,8 @@ namespace Dsi
 
         /// <summary>
         /// Background and a few stars, each a red, green, blue level scaled by exposure and gain,
-        /// on a bias set by the offset, with noise. The stars drift one pixel every frame.
+        /// on a bias set by the offset, with read noise of 10 counts and photon noise of two
+        /// electrons a count.
         /// </summary>
         private void fillFrame(double seconds, int rows)
         {
@@ -220,7 +220,6 @@ namespace Dsi
             double gainFactor = (1 + 3 * Gain / 63.0) * (GetAdRegister(DsiAdRegister.PRS) == 88 ? 2 : 1);
             bool color = isColorSensor();
             double[,] stars = { { 0.3, 0.3, 40000, 1.0, 0.8, 0.6 }, { 0.6, 0.5, 20000, 0.6, 0.8, 1.0 }, { 0.45, 0.75, 10000, 1.0, 1.0, 1.0 } };
-            frameCount++;
             for (int y = 0; y < ImgHeight; y++)
             {
                 for (int x = 0; x < ImgWidth; x++)
@@ -228,7 +227,7 @@ namespace Dsi
                     double r = 300, g = 300, b = 300; // sky glow, counts per second
                     for (int s = 0; s < stars.GetLength(0); s++)
                     {
-                        double dx = x - stars[s, 0] * ImgWidth - frameCount % 5;
+                        double dx = x - stars[s, 0] * ImgWidth;
                         double dy = y - stars[s, 1] * ImgHeight;
                         double f = stars[s, 2] * Math.Exp(-(dx * dx + dy * dy) / 8.0);
                         r += f * stars[s, 3];
@@ -239,7 +238,9 @@ namespace Dsi
                     if (!color) level = (r + g + b) / 3;
                     else if ((y & 1) == 0) level = (x & 1) == 0 ? (g + b) / 2 : (r + g) / 2;
                     else level = (x & 1) == 0 ? g : (r + b) / 2;
-                    double v = bias + level * seconds * gainFactor + (noise.NextDouble() - 0.5) * 40;
+                    double signal = level * seconds * gainFactor;
+                    double gauss = Math.Sqrt(-2 * Math.Log(1 - noise.NextDouble())) * Math.Cos(2 * Math.PI * noise.NextDouble());
+                    double v = bias + signal + gauss * Math.Sqrt(100 + signal / 2);
                     pix[(y + ImgOffsetY) * RawWidth + x + ImgOffsetX] = (short)(ushort)Math.Max(0, Math.Min(65535, v));
                 }
             }

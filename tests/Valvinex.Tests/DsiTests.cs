@@ -60,9 +60,10 @@ namespace Valvinex.Tests
                 unsafe
                 {
                     double* r = (double*)image.ImageDataRed, b = (double*)image.ImageDataBlue;
-                    double sumR = 0, sumB = 0;
-                    for (int i = 0; i < image.Width * image.Height; i++) { sumR += r[i]; sumB += b[i]; }
-                    Assert.True(sumR > sumB);   // the brightest star is reddish
+                    double sumR = 0, sumB = 0;   // around the brightest star, which is reddish
+                    for (int y = 143; y <= 149; y++)
+                        for (int x = 190; x <= 196; x++) { sumR += r[x + y * image.Pitch]; sumB += b[x + y * image.Pitch]; }
+                    Assert.True(sumR > sumB + 49 * 100, sumR + " " + sumB);
                 }
             }
             finally { dsi.Dispose(); }
@@ -211,6 +212,42 @@ namespace Valvinex.Tests
                 Assert.False(dsi.DarkSubEnabled);
             }
             finally { dsi.Dispose(); }
+        }
+
+        [Fact]
+        public void PhotonTransferTestPromptsMeasuresAndShowsVerdict()
+        {
+            TestEnv.Fresh();
+            string cwd = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(TestEnv.Root);   // the test writes its results under "C:\\Valvinex Images"
+            var dsi = open();
+            try
+            {
+                captureOne(dsi);
+                Assert.Equal(1, new PhotonXfer(dsi, 0.5, 4, 1, 3, 20, -10, 10, false).InitProcess());
+
+                var test = new PhotonXfer(dsi, 0.5, 5, 1, 3, 20, -10, 10, false);
+                var done = new ManualResetEvent(false);
+                test.OnProcessComplete += (s, e) => done.Set();
+                using (var answer = new TestEnv.DialogAnswerer())
+                {
+                    Assert.Equal(0, test.InitProcess());
+                    dsi.TheImageProcessorList = new ArrayList { test };
+                    dsi.BeginImaging(true);
+                    Assert.True(done.WaitOne(60000));
+                    dsi.StopImaging();
+                    waitIdle(dsi);
+                    Assert.Contains(answer.Seen, s => s.Contains("light OFF"));
+                    Assert.Contains(answer.Seen, s => s.Contains("light ON"));
+                    Assert.Contains(answer.Seen, s => s.Contains("Gain   = ") && (s.Contains("PASS") || s.Contains("FAIL")));
+                }
+                Assert.False(dsi.HighGain);
+                string results = File.ReadAllText("C:\\Valvinex Images\\Photo Xfer.txt");
+                var gain = System.Text.RegularExpressions.Regex.Match(results, @"Gain:,([-\d.]+),");
+                Assert.True(gain.Success, results);
+                Assert.InRange(double.Parse(gain.Groups[1].Value), 0.1, 20);   // electrons a count, finite
+            }
+            finally { dsi.Dispose(); Directory.SetCurrentDirectory(cwd); }
         }
     }
 }

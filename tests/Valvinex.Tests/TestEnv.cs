@@ -24,9 +24,10 @@ namespace Valvinex.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         }
 
-        /// <summary>Empties the dark and image folders and points the settings at them.</summary>
+        /// <summary>Starts empty settings, dark and image folders, the settings pointing at them.</summary>
         public static UserSettings Fresh()
         {
+            File.Delete(UserSettings.FileName);
             var us = new UserSettings();
             foreach (var dir in new[] { "darks", "images" })
             {
