@@ -238,10 +238,8 @@ namespace Valvinex.Imaging
 						fits.WritePixels((IntPtr)(d + y*pitch), (long)p*width*height + (long)y*width + 1, width);
 				}
 			}
-			int stat = fits.Stat;
 			fits.Close();
-			if (stat == 0)
-				stat = fits.Stat;
+			int stat = fits.Stat;
 			if (stat != 0 && showError)
 				MessageBox.Show("File save Error Status=" + stat.ToString(), fileName);
 			return(stat);

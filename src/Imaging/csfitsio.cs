@@ -231,11 +231,6 @@ namespace Valvinex.Imaging
          fitsStat=-1;
    }
 
-   public System.Exception LastException
-   {
-      get {return(lastExcep);}
-   }
-
    /// <summary>
    /// Opens an existing file; true while the status is zero, as for every call below
    /// </summary>
