@@ -1126,13 +1126,14 @@ namespace Valvinex.Imager
 
                     double t1;
                     t1 = dsi.Temp;
-                    // The event is raised only when the temperature changes and a handler is
-                    // attached.
+                    // The temperature is always kept; the event is raised only when it changes
+                    // and a handler is attached.
                     if (t1 != CCDtemp && OnCCDTempChange != null)
                     {
                       CCDtemp = t1;
                       OnCCDTempChange(this, t1);
                     }
+                    CCDtemp = t1;
 
                     m1.theStats.Exposure = exposureTime;
                     m1.theStats.numStacked = 1;

@@ -128,8 +128,8 @@ namespace Valvinex.Imager
 				// Setting Value raises ValueChanged, which writes the same delay back to the
 				// imager. Value must lie in 1..1000 or the control throws.
 				lineDelayNumericUpDown.Value = (decimal)dsiImager.ReadoutDelay;
-				colorShiftTrackBar.Value = (int)dsiImager.ClrHue;
-				satTrackBar.Value = (int)dsiImager.ClrSat;
+				colorShiftTrackBar.Value = (int)Math.Round(dsiImager.ClrHue / (Math.PI/100.0));
+				satTrackBar.Value = (int)Math.Round((dsiImager.ClrSat - 1) * satTrackBar.Maximum);
 				ADCntrlTextBox.Text = dsiImager.dsi.GetAdRegister(Dsi.DsiAdRegister.DsiAdConfiguration).ToString("X");
 				// Must lie in 0.5..10, or the control throws.
 				darkDeltaNumericUpDown.Value = (decimal)dsiImager.DarkTempDelta;

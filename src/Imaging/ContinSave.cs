@@ -67,7 +67,7 @@ namespace Valvinex.Imaging
 	      }
 	      else
 	      {
-             strDir=userSettings.ImageDir+Path.DirectorySeparatorChar+rootName.Substring(0,rootName.LastIndexOf('\\'));
+             strDir=userSettings.ImageDir+Path.DirectorySeparatorChar+rootName.Substring(0,rootName.LastIndexOf('\\')).Replace('\\',Path.DirectorySeparatorChar);
 		       modName=rootName.Substring(rootName.LastIndexOf('\\')+1);
 	      }
 	      // The target folder is created when it does not exist, before any file lookup.

@@ -221,7 +221,16 @@ namespace Valvinex.Imaging
 			else
 				planes = new IntPtr[1]{data};
 			long[] naxes = (planes.Length == 3) ? new long[3]{width, height, 3} : new long[2]{width, height};
-			Csfitsio.fitsBitpix bitpix = (MaxIntensity > 255) ? Csfitsio.fitsBitpix.USHORT_IMG : Csfitsio.fitsBitpix.BYTE_IMG;
+			double lo = 0, hi = 0;
+			foreach (IntPtr plane in planes)
+				for (int y=0; y < height; y++)
+					for (int x=0; x < width; x++)
+					{
+						lo = Math.Min(lo, ((double*)plane)[x + y*pitch]);
+						hi = Math.Max(hi, ((double*)plane)[x + y*pitch]);
+					}
+			Csfitsio.fitsBitpix bitpix = (lo < 0 || hi > 65535) ? Csfitsio.fitsBitpix.FLOAT_IMG :
+				(MaxIntensity > 255 || hi > 255) ? Csfitsio.fitsBitpix.USHORT_IMG : Csfitsio.fitsBitpix.BYTE_IMG;
 
 			Csfitsio fits = new Csfitsio();
 			if (fits.Create(fileName) && fits.CreateImage(bitpix, naxes))

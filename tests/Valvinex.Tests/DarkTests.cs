@@ -91,6 +91,9 @@ namespace Valvinex.Tests
             sub.ProcessImage(ref image, null);
             sub.ProcessImage(ref image, null);
             Assert.Equal(new[] { "m421.fts" }, Directory.GetFiles(Path.Combine(us.ImageDir, "night")).Select(Path.GetFileName).ToArray());
+
+            new ContinSave("2024\\jan\\m31", ValvinexImage.FileType.Fits, false).ProcessImage(ref image, null);
+            Assert.True(File.Exists(Path.Combine(us.ImageDir, "2024", "jan", "m311-1.fts")));
         }
     }
 }

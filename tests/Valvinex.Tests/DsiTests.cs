@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Valvinex.Imager;
@@ -56,6 +57,7 @@ namespace Valvinex.Tests
                 Assert.Equal(488, image.Height);
                 Assert.Equal(0.01, image.theStats.Exposure);
                 Assert.Equal(1, image.theStats.numStacked);
+                Assert.Equal(dsi.dsi.Temp, image.theStats.temperature);   // kept with no temperature handler
                 Assert.Equal("DSI-" + dsi.Name, image.theStats.camera);
                 unsafe
                 {
@@ -149,6 +151,21 @@ namespace Valvinex.Tests
 
                 ((Button)find("autoButton")).PerformClick();   // idle: balances the last frame now
                 Assert.NotEqual(0.83, dsi.RedGreenScl);
+                var hue = (TrackBar)find("colorShiftTrackBar");
+                var sat = (TrackBar)find("satTrackBar");
+                hue.Value = 5;
+                sat.Value = 10;
+                var scroll = typeof(TrackBar).GetMethod("OnScroll", BindingFlags.NonPublic | BindingFlags.Instance);
+                scroll.Invoke(hue, new object[] { EventArgs.Empty });   // as a user's drag raises it
+                scroll.Invoke(sat, new object[] { EventArgs.Empty });
+                dialog.Dispose();
+                dsi.Dispose();
+
+                dsi = open();   // reopened on the kept settings, it shows the slider positions set before
+                dsi.ControlDialog(owner);
+                dialog = Application.OpenForms.OfType<DSIControlDialog>().Single();
+                Assert.Equal(5, ((TrackBar)find("colorShiftTrackBar")).Value);
+                Assert.Equal(10, ((TrackBar)find("satTrackBar")).Value);
                 dialog.Dispose();
             }
             finally { owner.Dispose(); dsi.Dispose(); }
@@ -197,13 +214,13 @@ namespace Valvinex.Tests
 
                 var dark = new ValvinexImage(508, 488, 508);
                 dark.math(ValvinexImage.mathType.Copy, 100);
-                Assert.Equal(0, dark.SaveToFile(Path.Combine(us.DarkDir, dsi.Name + "Dark0001.0_+00.0_.fts"), ValvinexImage.FileType.FitsRaw));
+                Assert.Equal(0, dark.SaveToFile(Path.Combine(us.DarkDir, dsi.Name + "Dark0001.0_+15.0_.fts"), ValvinexImage.FileType.FitsRaw));
                 dsi.DarkSubEnabled = true;
                 Assert.True(dsi.DarkSubEnabled);
                 double after = captureOne(dsi).calc(ValvinexImage.calcType.avg, ValvinexImage.plainType.luminance);
                 Assert.InRange(before - after, 80, 120);
 
-                File.Delete(Path.Combine(us.DarkDir, dsi.Name + "Dark0001.0_+00.0_.fts"));
+                File.Delete(Path.Combine(us.DarkDir, dsi.Name + "Dark0001.0_+15.0_.fts"));
                 using (var answer = new TestEnv.DialogAnswerer())
                 {
                     captureOne(dsi);

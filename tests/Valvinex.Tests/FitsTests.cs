@@ -36,6 +36,22 @@ namespace Valvinex.Tests
         }
 
         [Fact]
+        public void ValuesOutside16BitsSaveEveryRow()
+        {
+            TestEnv.Fresh();
+            var image = new ValvinexImage(10, 6, 10);
+            TestEnv.SetPixel(image, 2, 0, -3);
+            TestEnv.SetPixel(image, 7, 5, 1234);
+            string file = Path.Combine(TestEnv.Root, "images", "signed.fts");
+            Assert.Equal(0, image.SaveToFile(file, ValvinexImage.FileType.Fits));
+
+            var back = new ValvinexImage(file);
+            Assert.Equal(-3, TestEnv.Pixel(back, 2, 0));
+            Assert.Equal(1234, TestEnv.Pixel(back, 7, 5));
+            Assert.NotEqual(0, image.SaveToFile(Path.Combine(TestEnv.Root, "missing", "signed.fts"), ValvinexImage.FileType.Fits));
+        }
+
+        [Fact]
         public void ColourImageSavesThreePlanesAndOpensAsColour()
         {
             TestEnv.Fresh();
