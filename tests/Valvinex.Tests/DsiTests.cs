@@ -35,6 +35,18 @@ namespace Valvinex.Tests
             return got;
         }
 
+        /// <summary>Captures continuously with the processor in the list until it reports done.</summary>
+        private static void runUntilComplete(AImager imager, IImageProcessable processor)
+        {
+            var done = new ManualResetEvent(false);
+            processor.OnProcessComplete += (s, e) => done.Set();
+            imager.TheImageProcessorList = new ArrayList { processor };
+            imager.BeginImaging(true);
+            Assert.True(done.WaitOne(60000));
+            imager.StopImaging();
+            waitIdle(imager);
+        }
+
         private static void waitIdle(AImager imager)
         {
             for (int i = 0; i < 500 && imager.ImagerStatus != AImager.ImagerStatusType.Idle; i++) Thread.Sleep(10);
@@ -180,14 +192,8 @@ namespace Valvinex.Tests
             {
                 captureOne(dsi);
                 var adjust = new AutoAdjust(dsi);
-                var done = new ManualResetEvent(false);
-                adjust.OnProcessComplete += (s, e) => done.Set();
                 Assert.Equal(1, adjust.InitProcess());
-                dsi.TheImageProcessorList = new ArrayList { adjust };
-                dsi.BeginImaging(true);
-                Assert.True(done.WaitOne(60000));
-                dsi.StopImaging();
-                waitIdle(dsi);
+                runUntilComplete(dsi, adjust);
 
                 Assert.NotEqual(0.5, adjust.Offset);
                 Assert.Equal(adjust.Offset, dsi.Offset, 2);
@@ -244,16 +250,10 @@ namespace Valvinex.Tests
                 Assert.Equal(1, new PhotonXfer(dsi, 0.5, 4, 1, 3, 20, -10, 10, false).InitProcess());
 
                 var test = new PhotonXfer(dsi, 0.5, 5, 1, 3, 20, -10, 10, false);
-                var done = new ManualResetEvent(false);
-                test.OnProcessComplete += (s, e) => done.Set();
                 using (var answer = new TestEnv.DialogAnswerer())
                 {
                     Assert.Equal(0, test.InitProcess());
-                    dsi.TheImageProcessorList = new ArrayList { test };
-                    dsi.BeginImaging(true);
-                    Assert.True(done.WaitOne(60000));
-                    dsi.StopImaging();
-                    waitIdle(dsi);
+                    runUntilComplete(dsi, test);
                     Assert.Contains(answer.Seen, s => s.Contains("light OFF"));
                     Assert.Contains(answer.Seen, s => s.Contains("light ON"));
                     Assert.Contains(answer.Seen, s => s.Contains("Gain   = ") && (s.Contains("PASS") || s.Contains("FAIL")));
