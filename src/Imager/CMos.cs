@@ -435,12 +435,12 @@ public partial class CMos : AImager
                lastTime=DateTime.Now;
 
                int retryCount=0;
-               // Re-reads up to ten times, 100 ms apart, while the checksum equals the previous
-               // frame or frames are still being skipped, so at most about one second is spent
-               // here.
+               // Re-reads 100 ms apart while frames are still being skipped, and up to ten times
+               // while the checksum equals the previous frame, so at most about one second is
+               // spent here once the skipping is done.
                while (((currentImage[cI].CheckSum()!=0 && 
                         currentImage[cI].CheckSum()== lastImage) || skipImage>0)
-                       && retryCount<10)
+                       && (retryCount<10 || skipImage>0))
                {
                        // if check sum is the same, then we tried to read
                        // the image before the frame grabber was done. In this
@@ -470,7 +470,7 @@ public partial class CMos : AImager
                if (TheRawImageProcessorList!=null && abort==false)
                {
                   // The processor lists are walked under the instance lock, and a processor that
-                  // sets the image to null stops the rest of the chain.
+                  // sets the image to null stops the rest of the chain, and the frame is dropped.
                   lock(this)
                   {
                   foreach (IImageProcessable iip in TheRawImageProcessorList)
@@ -482,6 +482,8 @@ public partial class CMos : AImager
                   }
                }
                if (Mono) currentImage[cI].IsColor=false;
+               if (image==null)
+                  continue;
 
 
                   // perform dark-sub, if constructed and requested

@@ -113,8 +113,8 @@ namespace Valvinex.Imager
 
 
         /// <summary>
-        /// Closes and disposes the device. Errors are shown to the user instead of thrown, so
-        /// Dispose and disconnect never raise.
+        /// Closes and disposes the device and forgets it, so the next InitImager opens it anew.
+        /// Errors are shown to the user instead of thrown, so Dispose and disconnect never raise.
         /// </summary>
         private void CloseImager()
         {
@@ -131,6 +131,7 @@ namespace Valvinex.Imager
                 {
                     System.Windows.Forms.MessageBox.Show(ex.ToString());
                 }
+                dsi = null;
             }
         } // CloseImager()
 
@@ -1190,7 +1191,7 @@ namespace Valvinex.Imager
                     m1.LoStretch = loStretch;
                     m1.HiStretch = hiStretch;
                     // Raw processors run under lock(this) before scaling. A processor that sets
-                    // the image to null stops the rest of the chain.
+                    // the image to null stops the rest of the chain, and the frame is dropped.
                     if (TheRawImageProcessorList != null && !abort)
                     {
                       lock (this)
@@ -1202,6 +1203,8 @@ namespace Valvinex.Imager
                             break;
                         }
                       }
+                      if (m1 == null)
+                        continue;
                     }
 
                     // From here, m1 is the output buffer, and strchImg keeps the raw frame so it

@@ -84,7 +84,10 @@ namespace Valvinex.Imager
 			set
 			{
 				// Must be assigned before any control is set below, because setting Checked or
-				// Value fires handlers that write back through dsiImager.
+				// Value fires handlers that write back through dsiImager. The imager assigned
+				// before is detached first.
+				if (dsiImager != null)
+					dsiImager.OnColorBalChange -=new DSI.ColorBalHandler(dsiImager_OnColorBalChange);
 				dsiImager = value;
 				dsiImager.OnColorBalChange +=new DSI.ColorBalHandler(dsiImager_OnColorBalChange);
 				if (dsiImager.ColorAlg == Valvinex.Imaging.ValvinexImage.mathType.ColorHoot)
@@ -142,6 +145,7 @@ namespace Valvinex.Imager
 				}
 				else
 				{
+					highGainCheckBox.Enabled = true;
 					highGainCheckBox.Checked = dsiImager.HighGain;
 				}
 			}

@@ -110,7 +110,7 @@ namespace Valvinex.Imager
 				if ((TheRawImageProcessorList != null) && (!this.abort)) {
 					// Processors run under a lock on this imager, so code locking the same object
 					// can hold off a change to a list until the frame is done. A processor that
-					// sets theImage to null stops the rest of that list.
+					// sets theImage to null stops the rest of that list, and the frame is dropped.
 					lock (this) {
 						foreach(IImageProcessable imProc in TheRawImageProcessorList) {
 							imProc.ProcessImage(ref theImage, null);
@@ -118,7 +118,7 @@ namespace Valvinex.Imager
 						}
 					}
 				}
-				if ((TheImageProcessorList != null) && (!this.abort)) {
+				if ((TheImageProcessorList != null) && (!this.abort) && (theImage != null)) {
 					lock (this) {
 						foreach(IImageProcessable imProc in TheImageProcessorList) {
 							imProc.ProcessImage(ref theImage, null);
@@ -128,7 +128,7 @@ namespace Valvinex.Imager
 				}
 
 				//Send the new Image notice
-				if (!this.abort) {
+				if (!this.abort && (theImage != null)) {
 					newImageEv = new ImageEventArgs(theImage);
 					this.SendOnNewImage(this, newImageEv);
 				}

@@ -49,8 +49,8 @@ namespace Valvinex.Imaging
          OverWrite=ow;
          userSettings=new UserSettings();
 
-         InitProcess();
          noNumber=noNum;
+         InitProcess();
       }
 
  
@@ -79,10 +79,10 @@ namespace Valvinex.Imaging
 	      modNum="";
 	      if (!noNumber)
              FindFileNum();
-	      if (!OverWrite)
+	      if (!OverWrite && !noNumber)
 	      {
-		      // When not overwriting, the free run number becomes part of the prefix, for example
-		      // "img" and 3 give "img3-", and per-frame numbering restarts at zero.
+		      // When not overwriting and numbering, the free run number becomes part of the prefix,
+		      // for example "img" and 3 give "img3-", and per-frame numbering restarts at zero.
 		      modNum = num.ToString() + "-";
 		      modName+=modNum;
                       num=0;

@@ -81,8 +81,10 @@ namespace Valvinex.Imaging
                 if (ImagerName!="")
                    pos=f.Name.IndexOf("Dark");
                 pos+=4;   // got past "Dark"
-                // The six characters after "Dark" are read as the exposure in seconds; names where
-                // they do not parse are skipped.
+                // The six characters after "Dark" are read as the exposure in seconds; names too
+                // short to hold them, or where they do not parse, are skipped.
+                if (f.Name.Length<pos+6)
+                  continue;
                 string expS=f.Name.Substring(pos,6);
                 double expF;
                 try {expF=Double.Parse(expS);}

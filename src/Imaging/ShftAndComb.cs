@@ -247,11 +247,12 @@ private int totalImages=0;
                 
                 // The first frame's centroid becomes the reference that all later shifts are
                 // measured from.
-                if (roi != null)  //Moved to target ROI before getting first image
+                if (roi != null || centroid != null)  //Moved to target ROI before getting first image
                 {
                     if (centroid == null)
-                        centroid = new Centroid();
-                    centroid.ProcessImage(ref image, roi);
+                        centroid = new Centroid { Inverse = darkSpot };
+                    if (roi != null)
+                        centroid.ProcessImage(ref image, roi);
                     refX = centroid.XCentroid;
                     refY = centroid.YCentroid;
                 }
@@ -326,7 +327,7 @@ private int totalImages=0;
             {
                 if (centroid == null)
                 {
-                    centroid = new Centroid();
+                    centroid = new Centroid { Inverse = darkSpot };
                 }
                 if (roi != null)
                 {

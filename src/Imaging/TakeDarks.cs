@@ -102,6 +102,8 @@ namespace Valvinex.Imaging
 		{
 			userSettings = new UserSettings();
 			currExp = FirstExp;
+			// A new run sums into a new frame, so the last run's dark stays as it was handed out.
+			currDarkFrame = null;
 			currNum = 0;
 			settleCount = 0;
 			currState = states.ExposureSettle;

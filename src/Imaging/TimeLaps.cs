@@ -94,7 +94,7 @@ namespace Valvinex.Imaging
 								totalTime = DateTime.Now -StartTime;
 							else
 								totalTime = TotalEndTime-DateTime.Now;
-							OnStatus(string.Format("Time Laps\nImaging {0}:{1}\nTotal   {2}:{3}",frmTime.Minutes.ToString("00"),frmTime.Seconds.ToString("00"),totalTime.Minutes.ToString("00"),totalTime.Seconds.ToString("00")));
+							OnStatus(string.Format("Time Laps\nImaging {0}:{1}\nTotal   {2}:{3}",frmTime.Minutes.ToString("00"),frmTime.Seconds.ToString("00"),((int)totalTime.TotalMinutes).ToString("00"),totalTime.Seconds.ToString("00")));
 						}
 					}
 					break;
@@ -132,7 +132,7 @@ namespace Valvinex.Imaging
 								totalTime = DateTime.Now -StartTime;
 							else
 								totalTime = TotalEndTime-DateTime.Now;
-							OnStatus(string.Format("Time Laps\nWaiting {0}:{1}\nTotal   {2}:{3}",frmTime.Minutes.ToString("00"),frmTime.Seconds.ToString("00"),totalTime.Minutes.ToString("00"),totalTime.Seconds.ToString("00")));
+							OnStatus(string.Format("Time Laps\nWaiting {0}:{1}\nTotal   {2}:{3}",frmTime.Minutes.ToString("00"),frmTime.Seconds.ToString("00"),((int)totalTime.TotalMinutes).ToString("00"),totalTime.Seconds.ToString("00")));
 						}
 					
 					}

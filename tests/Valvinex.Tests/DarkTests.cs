@@ -50,12 +50,26 @@ namespace Valvinex.Tests
             Assert.Equal(3, dark.theStats.numStacked);
             Assert.InRange(TestEnv.Pixel(dark, 3, 4), 4980, 5020);   // the darkest pixel made zero
 
+            File.WriteAllText(Path.Combine(us.DarkDir, imager.Name + "Dark.fts"), "");   // too short to hold an exposure
             var sub = new DarkSub { ImagerName = imager.Name, ImagerTemp = 0 };
             var frame = new ValvinexImage(imager.FileList[0]);
             double before = TestEnv.Pixel(frame, 3, 4);
             sub.ProcessImage(ref frame, null);
             Assert.True(sub.DarkFound);
             Assert.InRange(TestEnv.Pixel(frame, 3, 4), before - 5020, before - 4980);
+
+            // a second run on frames of another size makes a new dark and keeps the first one
+            var first = completed.theImage;
+            var star = Path.Combine(TestEnv.Root, "images", "star.fts");
+            TestEnv.Star(20, 10, 5, 5).SaveToFile(star, ValvinexImage.FileType.Fits);
+            imager.FileList = new[] { star, star, star };
+            done.Reset();
+            Assert.Equal(0, take.InitProcess());
+            imager.BeginImaging(false);
+            Assert.True(done.WaitOne(10000));
+            Assert.Equal(20, completed.theImage.Width);
+            Assert.Equal(16, first.Width);
+            Assert.InRange(TestEnv.Pixel(first, 3, 4), 4980, 5020);
         }
 
         [Fact]
@@ -94,6 +108,9 @@ namespace Valvinex.Tests
 
             new ContinSave("2024\\jan\\m31", ValvinexImage.FileType.Fits, false).ProcessImage(ref image, null);
             Assert.True(File.Exists(Path.Combine(us.ImageDir, "2024", "jan", "m311-1.fts")));
+
+            new ContinSave("still", ValvinexImage.FileType.Fits, false, true).ProcessImage(ref image, null);
+            Assert.True(File.Exists(Path.Combine(us.ImageDir, "still.fts")));
         }
     }
 }

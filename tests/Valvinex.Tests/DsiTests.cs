@@ -124,6 +124,23 @@ namespace Valvinex.Tests
                 int after = frames;
                 Thread.Sleep(200);
                 Assert.Equal(after, frames);
+
+                // a raw processor that drops frames: two pass, then none, and capture still stops
+                dsi.TheRawImageProcessorList = new ArrayList { new TimeLaps(TimeSpan.Zero, TimeSpan.FromHours(1), TimeSpan.Zero, new ArrayList()) };
+                frames = 0;
+                dsi.BeginImaging(true);
+                Thread.Sleep(500);
+                dsi.StopImaging();
+                waitIdle(dsi);
+                Assert.Equal(2, frames);
+                dsi.TheRawImageProcessorList = null;
+
+                dsi.disconnect();
+                using (new TestEnv.DialogAnswerer())
+                {
+                    Assert.Equal(AImager.ErrorCode.NoError, dsi.InitImager("0"));   // reconnects
+                    captureOne(dsi);
+                }
             }
             finally { dsi.Dispose(); }
         }

@@ -184,6 +184,39 @@ namespace Valvinex.Tests
         }
 
         [Fact]
+        public void ShiftAndCombineAlignsOnASuppliedCentroidAndOnADarkSpot()
+        {
+            var cent = new Centroid();
+            var sc = new ShftAndComb { Cent = cent };   // no ROI: the caller moves the centroid
+            ValvinexImage image = null;
+            foreach (var at in new[] { new[] { 30.4, 30.4 }, new[] { 34.4, 33.4 }, new[] { 27.4, 34.4 } })
+            {
+                image = TestEnv.Star(60, 60, at[0], at[1]);
+                image.theStats.Exposure = 1;
+                cent.ProcessImage(ref image, null);
+                sc.ProcessImage(ref image, null);
+            }
+            Assert.Equal(3, sc.ImageCount);
+            var check = new Centroid();
+            check.ProcessImage(ref image, null);
+            Assert.InRange(check.XCentroid, 29.4, 31.4);
+            Assert.InRange(check.YCentroid, 29.4, 31.4);
+
+            sc = new ShftAndComb(new ROI(20, 20, 40, 40, 60, 60)) { DarkSpot = true };
+            foreach (var at in new[] { new[] { 30.4, 30.4 }, new[] { 33.4, 32.4 }, new[] { 28.4, 33.4 } })
+            {
+                image = TestEnv.Star(60, 60, at[0], at[1], -900);
+                image.theStats.Exposure = 1;
+                sc.ProcessImage(ref image, null);
+            }
+            Assert.Equal(3, sc.ImageCount);
+            check = new Centroid { Inverse = true };
+            check.ProcessImage(ref image, new ROI(20, 20, 40, 40, 60, 60));   // inside the edges the shifts leave short
+            Assert.InRange(check.XCentroid, 29.4, 31.4);
+            Assert.InRange(check.YCentroid, 29.4, 31.4);
+        }
+
+        [Fact]
         public void TimeLapsNullsFramesWhileWaiting()
         {
             var list = new ArrayList();
@@ -198,6 +231,24 @@ namespace Valvinex.Tests
             Assert.Equal(TimeLaps.state.wait, laps.CurState);
             laps.ProcessImage(ref frame, null);
             Assert.Null(frame);
+
+            // in an imager's raw list, a dropped frame reaches no later processor and no event
+            TestEnv.Fresh();
+            string file = Path.Combine(TestEnv.Root, "images", "lapse.fts");
+            TestEnv.Star(20, 10, 5, 5).SaveToFile(file, ValvinexImage.FileType.Fits);
+            var imager = new FileImager { FileList = new[] { file, file, file, file } };
+            imager.TheRawImageProcessorList = new ArrayList { new TimeLaps(TimeSpan.Zero, TimeSpan.FromHours(1), TimeSpan.Zero, list) };
+            var histo = new Histogram();
+            imager.TheImageProcessorList = new ArrayList { histo };
+            var seen = new List<ImageEventArgs>();
+            var done = new ManualResetEvent(false);
+            imager.OnNewImage += (s, e) => { seen.Add(e); if (e == null) done.Set(); };
+            imager.InitImager(null);
+            imager.BeginImaging(false);
+            Assert.True(done.WaitOne(10000));
+            Assert.Equal(3, seen.Count);
+            Assert.NotNull(seen[1].theImage);
+            Assert.NotNull(histo.LastImage);
         }
 
         [Fact]
