@@ -1,5 +1,3 @@
-using System;
-using System.Collections;
 using System.Threading;
 using Valvinex.Imager;
 using Valvinex.Imaging;
@@ -55,14 +53,7 @@ namespace Valvinex.Tests
                 Thread.Sleep(200);
                 Assert.Equal(after, frames);
 
-                // a raw processor that drops frames: two pass, then none reach the event
-                cmos.TheRawImageProcessorList = new ArrayList { new TimeLaps(TimeSpan.Zero, TimeSpan.FromHours(1), TimeSpan.Zero, new ArrayList()) };
-                frames = 0;
-                cmos.BeginImaging(true);
-                Thread.Sleep(500);
-                cmos.StopImaging();
-                for (int i = 0; i < 300 && cmos.ImagerStatus != AImager.ImagerStatusType.Idle; i++) Thread.Sleep(10);
-                Assert.Equal(2, frames);
+                Assert.Equal(2, TestEnv.FramesPastADroppingRawProcessor(cmos));
             }
             finally { cmos.Dispose(); }
         }

@@ -125,15 +125,7 @@ namespace Valvinex.Tests
                 Thread.Sleep(200);
                 Assert.Equal(after, frames);
 
-                // a raw processor that drops frames: two pass, then none, and capture still stops
-                dsi.TheRawImageProcessorList = new ArrayList { new TimeLaps(TimeSpan.Zero, TimeSpan.FromHours(1), TimeSpan.Zero, new ArrayList()) };
-                frames = 0;
-                dsi.BeginImaging(true);
-                Thread.Sleep(500);
-                dsi.StopImaging();
-                waitIdle(dsi);
-                Assert.Equal(2, frames);
-                dsi.TheRawImageProcessorList = null;
+                Assert.Equal(2, TestEnv.FramesPastADroppingRawProcessor(dsi));
 
                 dsi.disconnect();
                 using (new TestEnv.DialogAnswerer())

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -48,6 +49,27 @@ namespace Valvinex.Tests
         public static unsafe void SetPixel(ValvinexImage image, int x, int y, double v)
         {
             ((double*)image.ImageData)[x + y * image.Pitch] = v;
+        }
+
+        /// <summary>
+        /// Captures live for half a second with a raw processor that drops every frame after the
+        /// first two, stops, checks the imager got back to Idle, and returns how many frames
+        /// reached OnNewImage.
+        /// </summary>
+        public static int FramesPastADroppingRawProcessor(AImager imager)
+        {
+            int frames = 0;
+            AImager.ImageHandler count = (s, e) => Interlocked.Increment(ref frames);
+            imager.TheRawImageProcessorList = new ArrayList { new TimeLaps(TimeSpan.Zero, TimeSpan.FromHours(1), TimeSpan.Zero, new ArrayList()) };
+            imager.OnNewImage += count;
+            imager.BeginImaging(true);
+            Thread.Sleep(500);
+            imager.StopImaging();
+            for (int i = 0; i < 300 && imager.ImagerStatus != AImager.ImagerStatusType.Idle; i++) Thread.Sleep(10);
+            imager.OnNewImage -= count;
+            imager.TheRawImageProcessorList = null;
+            Assert.Equal(AImager.ImagerStatusType.Idle, imager.ImagerStatus);
+            return frames;
         }
 
         /// <summary>A background of 1000 with a gaussian star of the given peak and width.</summary>
