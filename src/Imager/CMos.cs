@@ -17,7 +17,7 @@ public partial class CMos : AImager
    /// </summary>
    const string            dll="cmosImagerMFC.dll";
 
-   private StatusHandler   am=null;
+   private StatusHandler   status=null;
    private bool            ready;
    private uint            version;
    private uint            revision;
@@ -37,8 +37,8 @@ public partial class CMos : AImager
    /// <summary>
    /// Checksum of the last accepted frame, used to detect a re-read of an unchanged buffer.
    /// </summary>
-   private int				  lastImage=0;
-   private int             cI=0;
+   private int				  lastCheckSum=0;
+   private int             currentImageIdx=0;
    /// <summary>
    /// The driver is marked ready only when its API version falls in this inclusive range.
    /// </summary>
@@ -94,9 +94,9 @@ public partial class CMos : AImager
    public override event StatusHandler OnStatus
    {
       [MethodImpl(MethodImplOptions.Synchronized)]
-      add {am+=value;}
+      add {status+=value;}
       [MethodImpl(MethodImplOptions.Synchronized)]
-      remove {am-=value;}
+      remove {status-=value;}
    }
 
    public override string Name{get{return("LPI");}}
@@ -213,7 +213,7 @@ public partial class CMos : AImager
 
    public override ValvinexImage CurrentImage
    {
-      get{return(currentImage[cI]);}
+      get{return(currentImage[currentImageIdx]);}
    }
 
    //******************************* SerialNum *******************************
@@ -416,30 +416,30 @@ public partial class CMos : AImager
                                              (int)width);
                   currentImage[1]= new ValvinexImage((int)width,(int)height,
                                              (int)width);
-                  lastImage=0;
-                  cI=0;
+                  lastCheckSum=0;
+                  currentImageIdx=0;
                   loStretch=0;
                   hiStretch=255;
                   gamma=1;
                }
                else
                {
-                  if (cI==0) cI=1;
-                  else cI=0;
+                  if (currentImageIdx==0) currentImageIdx=1;
+                  else currentImageIdx=0;
                }
 
-               currentImage[cI].Format32ImageData=(IntPtr)buffer;
-               currentImage[cI].theStats.Exposure=exposureTime;
-               currentImage[cI].theStats.numStacked=1;
-               currentImage[cI].theStats.camera="LPI";
+               currentImage[currentImageIdx].Format32ImageData=(IntPtr)buffer;
+               currentImage[currentImageIdx].theStats.Exposure=exposureTime;
+               currentImage[currentImageIdx].theStats.numStacked=1;
+               currentImage[currentImageIdx].theStats.camera="LPI";
                lastTime=DateTime.Now;
 
                int retryCount=0;
                // Re-reads 100 ms apart while frames are still being skipped, and up to ten times
                // while the checksum equals the previous frame, so at most about one second is
                // spent here once the skipping is done.
-               while (((currentImage[cI].CheckSum()!=0 && 
-                        currentImage[cI].CheckSum()== lastImage) || skipImage>0)
+               while (((currentImage[currentImageIdx].CheckSum()!=0 && 
+                        currentImage[currentImageIdx].CheckSum()== lastCheckSum) || skipImage>0)
                        && (retryCount<10 || skipImage>0))
                {
                        // if check sum is the same, then we tried to read
@@ -450,17 +450,17 @@ public partial class CMos : AImager
                   retryCount++;
                   Thread.Sleep(100);
                   CallGetImage(out buffer, out width, out height, out bpp);
-                  currentImage[cI].Format32ImageData=(IntPtr)buffer;
+                  currentImage[currentImageIdx].Format32ImageData=(IntPtr)buffer;
 
                   // Only a frame whose checksum differs from the last counts toward the skip
                   // count.
-                  if (skipImage>0 && currentImage[cI].CheckSum()!=lastImage)
+                  if (skipImage>0 && currentImage[currentImageIdx].CheckSum()!=lastCheckSum)
                      skipImage--;
                }
-               lastImage=currentImage[cI].CheckSum();
+               lastCheckSum=currentImage[currentImageIdx].CheckSum();
 
                   // setup stretch in iamge class
-               ValvinexImage image=currentImage[cI];
+               ValvinexImage image=currentImage[currentImageIdx];
                image.LoStretch=loStretch;
                image.HiStretch=hiStretch;
                image.Gamma=gamma;
@@ -481,7 +481,7 @@ public partial class CMos : AImager
                   }
                   }
                }
-               if (Mono) currentImage[cI].IsColor=false;
+               if (Mono) currentImage[currentImageIdx].IsColor=false;
                if (image==null)
                   continue;
 
