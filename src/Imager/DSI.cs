@@ -473,13 +473,12 @@ namespace Valvinex.Imager
             {
                 if (dsi == null)
                 {
-                    string[] theIs;
-                    theIs = Dsi.Util.GetDeviceNames();
-                    if (theIs.Length == 0)
+                    string[] deviceNames = Dsi.Util.GetDeviceNames();
+                    if (deviceNames.Length == 0)
                         return ErrorCode.ImagerError;
                     if (ImagerName == "0")
                     {
-                        dsi = new Dsi.DsiDevice(theIs[0] as string, false);
+                        dsi = new Dsi.DsiDevice(deviceNames[0], false);
                     }
                     else
                     {
@@ -818,16 +817,16 @@ namespace Valvinex.Imager
         private void setSerialNum()
         {
             byte[] serial = new byte[serLength];
-            DateTime xx = DateTime.Now;
+            DateTime now = DateTime.Now;
 
-            serial[0] = (byte)(xx.Millisecond / 256);
-            serial[1] = (byte)(xx.Millisecond % 256);
-            serial[2] = (byte)(xx.Second);
-            serial[3] = (byte)(xx.Minute);
-            serial[4] = (byte)(xx.Hour);
-            serial[5] = (byte)(xx.Day);
-            serial[6] = (byte)(xx.Month);
-            serial[7] = (byte)(xx.Year % 100);
+            serial[0] = (byte)(now.Millisecond / 256);
+            serial[1] = (byte)(now.Millisecond % 256);
+            serial[2] = (byte)(now.Second);
+            serial[3] = (byte)(now.Minute);
+            serial[4] = (byte)(now.Hour);
+            serial[5] = (byte)(now.Day);
+            serial[6] = (byte)(now.Month);
+            serial[7] = (byte)(now.Year % 100);
             try
             {
                 dsi.SetEepromData(serial, serOffset);
@@ -995,12 +994,11 @@ namespace Valvinex.Imager
                     // The device counts in 0.1 ms, so 0.001 s becomes 10.
                     dsi.ExposureTime = (UInt32)(Math.Round((exposureTime * 10000), 0));
 
-                    // USB 1.1 always uses normal readout speed, with a delay of 20 (the value of
-                    // ccdLength).
+                    // USB 1.1 always uses normal readout speed, with a delay of 20.
                     if (USB1)
                     {
                         dsi.ReadoutSpeed = DsiReadoutSpeed.Normal;
-                        dsi.NormalModeReadoutDelay = (ushort)ccdLength;
+                        dsi.NormalModeReadoutDelay = 20;
                     }
                     else if (exposureTime < expLimReadoutSpeed)
                     {
