@@ -201,7 +201,7 @@ public partial class CMos : AImager
          return(ready)?"Ver:"+version.ToString()+
                      " Rev:"+revision.ToString()+
                      " On:"+date+
-                     " What:"+description:"Bad cmosImagerMFC dll";;
+                     " What:"+description:"Bad cmosImagerMFC dll";
       }
    }
 
@@ -234,7 +234,7 @@ public partial class CMos : AImager
           bool bRet=true;
           // The driver takes exposure in whole milliseconds, so 0.0125 s becomes 13.
           int expTime=(int)System.Math.Round(exposureTime*1000,0);
-          CallSetImagerControl(ref bRet,(uint)Control.Exposure,expTime,exposureSetting==ExposureType.AutoExposure?true:false);
+          CallSetImagerControl(ref bRet,(uint)Control.Exposure,expTime,exposureSetting==ExposureType.AutoExposure);
           // Exposures over one second set six changed frames to discard before a frame is passed
           // on.
           if (exposureTime>1)
@@ -260,7 +260,7 @@ public partial class CMos : AImager
           {
 	      bool bRet=true;
              int expTime=(int)System.Math.Round(exposureTime*1000,0);
-             CallSetImagerControl(ref bRet,(uint)Control.Exposure,expTime,exposureSetting==ExposureType.AutoExposure?true:false);
+             CallSetImagerControl(ref bRet,(uint)Control.Exposure,expTime,exposureSetting==ExposureType.AutoExposure);
           }
         }
         get
@@ -370,14 +370,14 @@ public partial class CMos : AImager
            // Gain, offset and exposure must be read once the imager is open, because the Gain and
            // Offset properties divide by these factors.
            CallGetImagerControlRange(ref bRet,(uint)Control.Gain,out min,out max);
-           gainOs=(double)min;
-           gainFac=(double)(max-min);
+           gainOs=min;
+           gainFac=max-min;
            CallGetImagerControlRange(ref bRet,(uint)Control.Offset,out min,out max);
-           offsetOs=(double)min;
-           offsetFac=(double)(max-min);
+           offsetOs=min;
+           offsetFac=max-min;
            CallGetImagerControlRange(ref bRet,(uint)Control.Exposure,out min,out max);
-           expOs=(double)min;
-           expFac=(double)(max-min);
+           expOs=min;
+           expFac=max-min;
 
            UserSettings us=new UserSettings();
            // A stored exposure under one second is reused; anything else is reset to one second

@@ -358,7 +358,7 @@ namespace Valvinex.Imager
                         int rawOffset = (int)dsi.Offset;
                         // Undoes the sign encoding: 383 becomes -127, and then (-127 + 255) / 510
                         // gives 0.251.
-                        if (rawOffset > (int)byte.MaxValue)
+                        if (rawOffset > byte.MaxValue)
                         {
                             rawOffset = (rawOffset - 256) * -1;
                         }
@@ -454,7 +454,7 @@ namespace Valvinex.Imager
             strchImg.BlueGreenScl = blueGreenScl;
             strchImg.math(ColorAlg, 0);
             currentImage[currentImageIdx].IsColor = strchImg.IsColor;
-            currentImage[currentImageIdx].MaxIntensity = strchImg.MaxIntensity; ;
+            currentImage[currentImageIdx].MaxIntensity = strchImg.MaxIntensity;
             currentImage[currentImageIdx].math(ValvinexImage.mathType.Copy, 0);
             strchImg.math(ValvinexImage.mathType.HorzScale, currentImage[currentImageIdx], 0, 0, false, hScale);
             ImageEventArgs e1 = new ImageEventArgs(CurrentImage);
@@ -1120,7 +1120,7 @@ namespace Valvinex.Imager
                     }
 
                     ValvinexImage m1 = strchImg;
-                    m1.MaxIntensity = (double)UInt16.MaxValue;
+                    m1.MaxIntensity = UInt16.MaxValue;
                     m1.ConvFromDSI(imgBuff, msgBuff, rawSize, rawWidth, imgStart, imgPad, isColor);
 
                     double t1;

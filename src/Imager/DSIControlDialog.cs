@@ -130,7 +130,7 @@ namespace Valvinex.Imager
 				nameTextBox.Text = dsiImager.Name;
 				// Setting Value raises ValueChanged, which writes the same delay back to the
 				// imager. Value must lie in 1..1000 or the control throws.
-				lineDelayNumericUpDown.Value = (decimal)dsiImager.ReadoutDelay;
+				lineDelayNumericUpDown.Value = dsiImager.ReadoutDelay;
 				colorShiftTrackBar.Value = (int)Math.Round(dsiImager.ClrHue / (Math.PI/100.0));
 				satTrackBar.Value = (int)Math.Round((dsiImager.ClrSat - 1) * satTrackBar.Maximum);
 				ADCntrlTextBox.Text = dsiImager.dsi.GetAdRegister(Dsi.DsiAdRegister.DsiAdConfiguration).ToString("X");
@@ -644,7 +644,7 @@ namespace Valvinex.Imager
 			if (sender !=this)
 			{
 				// The slider range 1..200 maps to scales 0.01..2.00, with 100 giving 1.0.
-				dsiImager.RedGreenScl = ((double)redTrackBar.Value/100.0);
+				dsiImager.RedGreenScl = redTrackBar.Value/100.0;
 				redLabel.Text = string.Format("Red:{0}",(redTrackBar.Value).ToString());
 				ClearPresets();
 			}			
@@ -654,7 +654,7 @@ namespace Valvinex.Imager
 		{
 			if (sender !=this)
 			{
-				dsiImager.BlueGreenScl = ((double)blueTrackBar.Value/100.0);
+				dsiImager.BlueGreenScl = blueTrackBar.Value/100.0;
 				blueLabel.Text = string.Format("Blue:{0}",(blueTrackBar.Value).ToString());
 				ClearPresets();
 			}
@@ -727,7 +727,7 @@ namespace Valvinex.Imager
 
 		public void RRLdelay()
 		{
-			lineDelayNumericUpDown.Value = (decimal)dsiImager.ReadoutDelay;
+			lineDelayNumericUpDown.Value = dsiImager.ReadoutDelay;
 		}
 		private void lineDelayNumericUpDown_ValueChanged(object sender, System.EventArgs e)
 		{
@@ -738,13 +738,13 @@ namespace Valvinex.Imager
 		private void colorShiftTrackBar_Scroll(object sender, System.EventArgs e)
 		{
 			// The slider runs -10..10, so the hue runs about ±0.314 rad; 5 gives π/20 ≈ 0.157.
-			dsiImager.ClrHue = (((double)colorShiftTrackBar.Value)* (Math.PI/100.0));
+			dsiImager.ClrHue = colorShiftTrackBar.Value * (Math.PI/100.0);
 		}
 
 		private void satTrackBar_Scroll(object sender, System.EventArgs e)
 		{
 			// With Maximum 10, the saturation runs 0..2: -10 gives 0, 0 gives 1 and 10 gives 2.
-			dsiImager.ClrSat = 1+(((double)satTrackBar.Value)/(double)satTrackBar.Maximum);
+			dsiImager.ClrSat = 1+((double)satTrackBar.Value/satTrackBar.Maximum);
 		}
 
 		private void ADCntrlButton_Click(object sender, System.EventArgs e)

@@ -244,7 +244,7 @@ namespace Valvinex.Imaging
 
             //  Calculate arcseconds per pixel
 
-            secPerPix = 2 * Math.Atan((double)(pixSize /2) / fl) * (180 / Math.PI) * 3600 / calShiftStart;
+            secPerPix = 2 * Math.Atan(pixSize / 2 / fl) * (180 / Math.PI) * 3600 / calShiftStart;
 
             refX = refY = shftX = shftY = 0;
             if (roi != null)

@@ -192,7 +192,7 @@ namespace Valvinex.Imaging
                 yCentroid = y;
                 // Quality is how far the pixel at the centroid lies from the mean, as a percent of
                 // MaxIntensity.
-                quality = (int)(Math.Abs(v[((int)x) + ((int)y) * image.Pitch] - threshold) / (double)image.MaxIntensity * 100);
+                quality = (int)(Math.Abs(v[((int)x) + ((int)y) * image.Pitch] - threshold) / image.MaxIntensity * 100);
             }
             else
             {

@@ -151,7 +151,7 @@ namespace Valvinex.Imaging
 			for (int i=0; i < monoTable.Length; i++) {
 				if (monoTable[i] != 0) {
 					for (int j=0; j < monoTable[i]; j++) {
-						stdDev += Math.Pow((double)i-avg, 2);
+						stdDev += Math.Pow(i-avg, 2);
 						cnt++;
 					}
 				}

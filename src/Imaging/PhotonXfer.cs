@@ -193,7 +193,7 @@ namespace Valvinex.Imaging
                         {
                             // Example: minimum 500, high gain, oFact 0.01 moves the offset by
                             // (2000-500)/1200*0.01 = 0.0125.
-                            offset += (double)(targetOffset - (histo.MinMonoTableValue)) /(hg?1200:600) * oFact;
+                            offset += (targetOffset - histo.MinMonoTableValue) /(hg?1200:600) * oFact;
                             if (oFact > 0.005 && histo.MinMonoTableValue != 0)
                                 oFact -= 0.001;
                             if (offset < 0)
@@ -377,15 +377,15 @@ namespace Valvinex.Imaging
                 end = Y.Length;
             for (j = start; j < end; j++)
             {
-                X_av += (double)X[j];
-                Y_av += (double)Y[j];
+                X_av += X[j];
+                Y_av += Y[j];
             }
             X_av = X_av / (end-start);
             Y_av = Y_av / (end-start);
             for (j = start; j < end; j++)
             {
-                sumSquareXY += ((double)X[j] - X_av) * ((double)Y[j] - Y_av);
-                sumSquareX += ((double)X[j] - X_av) * ((double)X[j] - X_av);
+                sumSquareXY += (X[j] - X_av) * (Y[j] - Y_av);
+                sumSquareX += (X[j] - X_av) * (X[j] - X_av);
             }
             
             double slope;

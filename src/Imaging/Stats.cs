@@ -77,7 +77,7 @@ namespace Valvinex.Imaging
                             if (image.ByteSwap)
                             {
                                 // Swaps the two bytes of the pixel, e.g. 0x1234 reads as 0x3412.
-                                val = (uint)((((uint)buf[xC + yCP] & 0xFF) << 8) | (((uint)buf[xC + yCP] & 0xFF00) >> 8));
+                                val = (((uint)buf[xC + yCP] & 0xFF) << 8) | (((uint)buf[xC + yCP] & 0xFF00) >> 8);
                             }
                             else
                             {
@@ -106,7 +106,7 @@ namespace Valvinex.Imaging
                         {
                             if (image.ByteSwap)
                             {
-                                val = (uint)((((uint)buf[xC + yCP] & 0xFF) << 8) | (((uint)buf[xC + yCP] & 0xFF00) >> 8));
+                                val = (((uint)buf[xC + yCP] & 0xFF) << 8) | (((uint)buf[xC + yCP] & 0xFF00) >> 8);
                             }
                             else
                             {

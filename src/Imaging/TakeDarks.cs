@@ -54,7 +54,7 @@ namespace Valvinex.Imaging
 		{
 			expInc = new ExposureInc();
 			expInc.IncVal = .5;
-			histo = new Histogram();;
+			histo = new Histogram();
 			this.Imager = im;
 			FirstExp = First;
 			LastExp = Last;
@@ -241,7 +241,7 @@ namespace Valvinex.Imaging
 					}
 					// Divides the summed frames by the count to get the mean, then subtracts the
 					// lowest histogram value so the darkest pixel becomes zero.
-					currDarkFrame.math(ValvinexImage.mathType.Div,(double)currNum,false);
+					currDarkFrame.math(ValvinexImage.mathType.Div,currNum,false);
 					histo.InitProcess();
 					histo.ProcessImage(ref currDarkFrame,null);
 					currDarkFrame.math(ValvinexImage.mathType.Sub,histo.MinMonoTableValue,false);
