@@ -457,8 +457,7 @@ namespace Valvinex.Imager
             currentImage[currentImageIdx].MaxIntensity = strchImg.MaxIntensity;
             currentImage[currentImageIdx].math(ValvinexImage.mathType.Copy, 0);
             strchImg.math(ValvinexImage.mathType.HorzScale, currentImage[currentImageIdx], 0, 0, false, hScale);
-            ImageEventArgs e1 = new ImageEventArgs(CurrentImage);
-            SendOnNewImage(this, e1);
+            SendOnNewImage(this, new ImageEventArgs(CurrentImage));
         }
 
 
@@ -592,8 +591,7 @@ namespace Valvinex.Imager
             set
             {
                 colorAlg = value;
-                int temp = (int)value;
-                userSettings.SetValue(this.Name + colorAlgStr, temp.ToString());
+                userSettings.SetValue(this.Name + colorAlgStr, ((int)value).ToString());
             }
         }
 
@@ -708,8 +706,7 @@ namespace Valvinex.Imager
             }
             try
             {
-                int temp = int.Parse(userSettings.GetValue(this.Name + colorAlgStr));
-                colorAlg = (ValvinexImage.mathType)temp;
+                colorAlg = (ValvinexImage.mathType)int.Parse(userSettings.GetValue(this.Name + colorAlgStr));
             }
             catch (System.Exception ex)
             {
@@ -798,8 +795,7 @@ namespace Valvinex.Imager
         {
             try
             {
-                byte[] serial = new byte[serLength];
-                serial = dsi.GetEepromData(serOffset, serLength);
+                byte[] serial = dsi.GetEepromData(serOffset, serLength);
                 serialNum = 0;
                 for (int i = 0; i < serLength; i++)
                 {
@@ -894,8 +890,7 @@ namespace Valvinex.Imager
         string getString(int offset, int length)
         {
             Char[] snR;
-            byte[] snB = new byte[length];
-            snB = dsi.GetEepromData(offset, length);
+            byte[] snB = dsi.GetEepromData(offset, length);
             if (snB[0] == 0xFF || snB[1] == 0xFF || snB[2] == 0xFF)
             {
                 return "None";
@@ -1245,8 +1240,7 @@ namespace Valvinex.Imager
 
                     if (!abort)
                     {
-                      ImageEventArgs e1 = new ImageEventArgs(m1);
-                      SendOnNewImage(this, e1);
+                      SendOnNewImage(this, new ImageEventArgs(m1));
                     }
                 }
                 catch (Dsi.DsiDeviceException ex)

@@ -563,8 +563,7 @@ namespace Valvinex.Imaging
                         difY = -difY;
                         if (status != null)
                         {
-                            string s = String.Format("X:{0} Y:{1}", difX.ToString("F1"), difY.ToString("F1"));
-                            status(s);
+                            status(String.Format("X:{0} Y:{1}", difX.ToString("F1"), difY.ToString("F1")));
                         }
                         double difAngle = DifXYtoAngle(difX, difY);
                         // The error is turned into the mount's own axes by subtracting the

@@ -106,7 +106,6 @@ namespace Valvinex.Imaging
                 return;
             }
             lastCheckSum = test;
-            int maxVal = (int)image.MaxIntensity;
             lastImage = image;
             lastROI = roi;
             // Pixels are read as doubles at x + y*Pitch, so Pitch counts elements, not bytes.
@@ -183,11 +182,8 @@ namespace Valvinex.Imaging
 
             if (total != 0)
             {
-                double temp;
-                temp = difXtotal / total;
-                double x = temp + workRoi.XMin;
-                temp = difYtotal / total;
-                double y = temp + workRoi.YMin;
+                double x = difXtotal / total + workRoi.XMin;
+                double y = difYtotal / total + workRoi.YMin;
                 xCentroid = x;
                 yCentroid = y;
                 // Quality is how far the pixel at the centroid lies from the mean, as a percent of

@@ -388,9 +388,7 @@ namespace Valvinex.Imaging
                 sumSquareX += (X[j] - X_av) * (X[j] - X_av);
             }
             
-            double slope;
-            slope = (sumSquareXY / sumSquareX);
-            return slope;
+            return sumSquareXY / sumSquareX;
         }
 
         public ValvinexImage LastImage

@@ -294,8 +294,7 @@ private int totalImages=0;
                 displayImage.Gamma = image.Gamma;
                 if (status != null)
                 {
-                    double q = iQual*100;
-                    status(q.ToString("0") + "% " + imageCount.ToString() + " Added");
+                    status((iQual*100).ToString("0") + "% " + imageCount.ToString() + " Added");
                 }
                 if (!evalOnly)
                     image = displayImage;
@@ -304,8 +303,7 @@ private int totalImages=0;
 			{	// bad image skip it
                 if (status != null)
                 {
-                    double q = iQual*100;
-                    status(q.ToString("0") + "% " + imageCount.ToString() + " Skipped");
+                    status((iQual*100).ToString("0") + "% " + imageCount.ToString() + " Skipped");
                 }
                 image = null;
             }

@@ -128,8 +128,7 @@ namespace Valvinex.Imaging
 			if (deleteExisting)
 			{
 				DirectoryInfo di = new DirectoryInfo(userSettings.DarkDir);
-				string ss = string.Format("{0}Dark*{1}",ImagerName,ValvinexImage.FileTypeExt(ValvinexImage.FileType.Fits3P));
-				FileInfo [] fi = di.GetFiles(ss);
+				FileInfo [] fi = di.GetFiles(string.Format("{0}Dark*{1}",ImagerName,ValvinexImage.FileTypeExt(ValvinexImage.FileType.Fits3P)));
 
 				for (int i=0;i<fi.Length;i++)
 				{
