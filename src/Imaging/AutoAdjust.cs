@@ -248,7 +248,7 @@ namespace Valvinex.Imaging
 
 								theImager.Offset=offset;
 								theImager.ExposureTime=exposure;
-								skipImg=1;
+								skipImg=skipImgConst;
 								if(OnStatus!=null)
 									OnStatus("Adj offset:" + offset.ToString("F3"));
 							}
@@ -269,7 +269,7 @@ namespace Valvinex.Imaging
 						{
 							exposure=expInc.incExp(exposure);
 							theImager.ExposureTime=exposure;
-							skipImg=1;
+							skipImg=skipImgConst;
 							if(OnStatus!=null)
 								OnStatus("Adj exposure:" + exposure.ToString("F4"));
 							lastStdDev=histo.StdDev;
@@ -278,7 +278,7 @@ namespace Valvinex.Imaging
 						{
 							// State done only logs status; it never changes settings again until
 							// InitProcess is called.
-							skipImg=1;
+							skipImg=skipImgConst;
 							lastSpan=0;
 							if(OnProcessComplete!=null)
 								OnProcessComplete(this, null);
